@@ -428,10 +428,11 @@ public sealed class SyncEngine
         }
 
         // Creates missing remote folders locally, shallowest first by slash count, so parents
-        // exist before children.
+        // exist before children. A folder in the baseline was deleted on the other side; the
+        // folder pass below settles it.
         foreach (var item in remoteEntries.Where(x => x.IsDirectory).OrderBy(x => x.Path.Count(c => c == '/')))
         {
-            if (local.ContainsKey(item.Path)) continue;
+            if (local.ContainsKey(item.Path) || manifest.Entries.ContainsKey(item.Path)) continue;
             MakeLocalFolder(item.Path);
             summary.Downloaded++;
             Record(item.Path, "دانلود پوشه");
@@ -439,7 +440,7 @@ public sealed class SyncEngine
         if (!_readOnly)
         foreach (var item in local.Values.Where(x => x.IsDirectory).OrderBy(x => x.Path.Count(c => c == '/')))
         {
-            if (remote.ContainsKey(item.Path)) continue;
+            if (remote.ContainsKey(item.Path) || manifest.Entries.ContainsKey(item.Path)) continue;
             await _api.CreateFolderAsync(item.Path, ct);
             summary.Uploaded++;
             Record(item.Path, "آپلود پوشه");
@@ -602,10 +603,11 @@ public sealed class SyncEngine
                     continue;
                 }
                 // A known folder deleted locally is removed remotely only once nothing remains
-                // beneath it in the refreshed remote tree.
+                // beneath it in the refreshed remote tree, less the child folders removed here.
                 if (!afterFileRemote.Keys.Any(x => x.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)))
                 {
                     await _api.DeleteRemoteAsync(path, remoteItem.ETag, ct);
+                    afterFileRemote.Remove(path);
                     summary.Deleted++;
                     Record(path, "پوشه به زباله‌دان منتقل شد");
                 }
