@@ -63,7 +63,10 @@ public static class CloudServer
         });
 
         app.MapGet("/files", (string? share, string path) =>
-            File.Exists(Full(share, path)) ? Results.File(File.ReadAllBytes(Full(share, path))) : Results.NotFound());
+        {
+            var full = Full(share, path);
+            return File.Exists(full) ? Results.File(File.ReadAllBytes(full)) : Results.NotFound();
+        });
 
         app.MapDelete("/items", (string? share, string path, string? etag) =>
         {
