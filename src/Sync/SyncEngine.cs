@@ -428,8 +428,8 @@ public sealed class SyncEngine
         }
 
         // Creates missing remote folders locally, shallowest first by slash count, so parents
-        // exist before children. A folder in the baseline was deleted on the other side; the
-        // folder pass below settles it.
+        // exist before children. A baseline folder that one side lacks was deleted there, so
+        // neither loop recreates it; the folder pass below settles it.
         foreach (var item in remoteEntries.Where(x => x.IsDirectory).OrderBy(x => x.Path.Count(c => c == '/')))
         {
             if (local.ContainsKey(item.Path) || manifest.Entries.ContainsKey(item.Path)) continue;
