@@ -285,10 +285,9 @@ public sealed class SyncEngine
     private async Task<SyncManifest> UploadFileAsync(
         LocalEntry entry,
         string? remoteETag,
-        SyncManifest initialManifest,
+        SyncManifest manifest,
         CancellationToken ct)
     {
-        var manifest = initialManifest;
         var localPath = LocalPath(entry.Path);
         PendingUpload pending;
         // A saved upload is reused only if the local signature and the expected remote ETag both
@@ -325,8 +324,8 @@ public sealed class SyncEngine
         {
             // A stale pending upload for this path is aborted before a new one replaces it in the
             // dictionary.
-            if (manifest.PendingUploads.TryGetValue(entry.Path, out var changed))
-                await _api.AbortUploadAsync(changed.UploadId);
+            if (manifest.PendingUploads.TryGetValue(entry.Path, out var stale))
+                await _api.AbortUploadAsync(stale.UploadId);
             var initialized = await _api.UploadInitAsync(entry.Path, entry.Size, entry.MtimeNs, remoteETag, ct);
             pending = new PendingUpload
             {
