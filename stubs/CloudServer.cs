@@ -39,7 +39,7 @@ public static class CloudServer
             using var input = File.OpenRead(full);
             return Convert.ToHexString(SHA256.HashData(input))[..32];
         }
-        long MtimeNs(FileSystemInfo info) => (info.LastWriteTimeUtc.Ticks - DateTime.UnixEpoch.Ticks) * 100;
+        long MtimeNs(FileSystemInfo info) => (info.LastWriteTimeUtc.Ticks - DateTime.UnixEpoch.Ticks) * TimeSpan.NanosecondsPerTick;
 
         app.MapGet("/tree", (string? share, string? path) =>
         {
@@ -129,7 +129,7 @@ public static class CloudServer
                 var full = Full(upload.Request.Share, upload.Request.Path);
                 Directory.CreateDirectory(Path.GetDirectoryName(full)!);
                 File.WriteAllBytes(full, upload.Chunks.SelectMany(chunk => chunk!).ToArray());
-                File.SetLastWriteTimeUtc(full, DateTime.UnixEpoch.AddTicks(upload.Request.MtimeNs / 100));
+                File.SetLastWriteTimeUtc(full, DateTime.UnixEpoch.AddTicks(upload.Request.MtimeNs / TimeSpan.NanosecondsPerTick));
                 uploads.Remove(id);
                 return Results.Ok();
             }

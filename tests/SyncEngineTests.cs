@@ -135,7 +135,7 @@ public class SyncEngineTests
         using var scope = new Scope();
         Scope.Write(scope.Local("big.bin"), "AAAABBBBCC");
         var written = File.GetLastWriteTimeUtc(scope.Local("big.bin"));
-        var entry = new LocalEntry { Size = 10, MtimeNs = (written.Ticks - DateTime.UnixEpoch.Ticks) * 100 };
+        var entry = new LocalEntry { Size = 10, MtimeNs = (written.Ticks - DateTime.UnixEpoch.Ticks) * TimeSpan.NanosecondsPerTick };
         var session = await scope.Api.UploadInitAsync("big.bin", entry.Size, entry.MtimeNs, null, default);
         await scope.Api.UploadChunkAsync(session.UploadId, 0, "AAAA"u8.ToArray(), default);
         var manifest = new SyncManifest();

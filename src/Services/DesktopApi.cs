@@ -93,7 +93,7 @@ public sealed class DesktopApi
             using (var response = await SendAsync(HttpMethod.Get, "files?" + Query(entry.Path), null, ct))
             await using (var output = File.Create(temporary))
                 await response.Content.CopyToAsync(output, ct);
-            File.SetLastWriteTimeUtc(temporary, DateTime.UnixEpoch.AddTicks(entry.MtimeNs / 100));
+            File.SetLastWriteTimeUtc(temporary, DateTime.UnixEpoch.AddTicks(entry.MtimeNs / TimeSpan.NanosecondsPerTick));
             File.Move(temporary, localPath, true);
         }
         catch

@@ -149,7 +149,7 @@ public sealed class SyncEngine
         // DateTime ticks are 100 ns, so the tick difference times 100 is nanoseconds since the
         // Unix epoch. One second after the epoch is 10,000,000 ticks, giving 1,000,000,000.
         // Pre-1970 times clamp to 0.
-        var unixNs = (utc.ToUniversalTime().Ticks - DateTime.UnixEpoch.Ticks) * 100;
+        var unixNs = (utc.ToUniversalTime().Ticks - DateTime.UnixEpoch.Ticks) * TimeSpan.NanosecondsPerTick;
         return Math.Max(0, unixNs);
     }
 
@@ -467,7 +467,7 @@ public sealed class SyncEngine
                     // agree at 100-ns granularity. For example, 1,000,000,050 and 1,000,000,099 ns
                     // both divide to 10,000,000.
                     if (localItem.Size == remoteItem.SizeBytes
-                        && localItem.MtimeNs / 100 == remoteItem.MtimeNs / 100)
+                        && localItem.MtimeNs / TimeSpan.NanosecondsPerTick == remoteItem.MtimeNs / TimeSpan.NanosecondsPerTick)
                     {
                         summary.Unchanged++;
                         Record(path, "همگام");
